@@ -22,7 +22,7 @@ public sealed class InstallerTests : IDisposable
         Assert.Equal(0, _sandbox.Run(Sandbox.InstallerExe, "--silent"));
 
         Assert.True(File.Exists(Path.Combine(_sandbox.DefaultDir, "DeskInbox.exe")));
-        Assert.True(File.Exists(Path.Combine(_sandbox.DefaultDir, "Uninstall-DeskInbox.exe")));
+        Assert.True(File.Exists(_sandbox.Uninstaller));
         Assert.True(Directory.Exists(Path.Combine(_sandbox.Scratch, "DeskInbox")));
         Assert.Equal("DeskInbox", _sandbox.Entry("DisplayName"));
         Assert.Equal(_sandbox.DefaultDir, _sandbox.Entry("InstallLocation"));
@@ -58,7 +58,7 @@ public sealed class InstallerTests : IDisposable
         InstallWithUserData();
 
         string[] args = purge ? ["--silent", "--purge-data"] : ["/S"];
-        Assert.Equal(0, _sandbox.Run(Path.Combine(_sandbox.DefaultDir, "Uninstall-DeskInbox.exe"), args));
+        Assert.Equal(0, _sandbox.Run(_sandbox.Uninstaller, args));
 
         Assert.Null(_sandbox.Entry("DisplayName"));
         Assert.False(Directory.Exists(Path.Combine(_sandbox.Scratch, "DeskInbox")));
@@ -71,7 +71,7 @@ public sealed class InstallerTests : IDisposable
     {
         InstallWithUserData();
 
-        var uninstaller = _sandbox.Start(Path.Combine(_sandbox.DefaultDir, "Uninstall-DeskInbox.exe"));
+        var uninstaller = _sandbox.Start(_sandbox.Uninstaller);
         Sandbox.Xdotool("search", "--sync", "--onlyvisible", "--name", "User Data", "windowfocus", "--sync", "key", "Return");
         Sandbox.Xdotool("search", "--sync", "--onlyvisible", "--name", "DeskInbox Uninstaller", "windowfocus", "--sync", "key", "Return");
 

@@ -33,6 +33,9 @@ public sealed class Sandbox : IDisposable
 
     public string DefaultDir => Path.Combine(Home, ".local", "share", "Programs", "DeskInbox");
 
+    /// <summary>The copy of the installer that an installation leaves in the default folder.</summary>
+    public string Uninstaller => Path.Combine(DefaultDir, "Uninstall-DeskInbox.exe");
+
     public string UserData => Path.Combine(Home, ".local", "share", "DeskInbox");
 
     /// <summary>Starts <paramref name="exe"/> under Mono with this HOME and current directory.</summary>
