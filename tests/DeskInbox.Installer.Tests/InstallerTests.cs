@@ -40,6 +40,25 @@ public sealed class InstallerTests : IDisposable
     }
 
     [Fact]
+    public void WizardSaysWhyItCannotInstallAndStaysOpenToTryAgain()
+    {
+        string folder = Path.Combine(_sandbox.Home, "apps", "DeskInbox");
+        var wizard = _sandbox.Start(Sandbox.InstallerExe);
+        // With the folder box emptied, Install fails.
+        Sandbox.Xdotool("search", "--sync", "--onlyvisible", "--name", "DeskInbox Setup", "windowfocus", "--sync", "key", "BackSpace");
+        Sandbox.Xdotool("key", "Tab", "Tab", "Tab", "space", "Tab", "Return");
+        Sandbox.Xdotool("search", "--sync", "--onlyvisible", "--name", "Error", "windowfocus", "--sync", "key", "Return");
+
+        // The folder box and Install, clicked where the wizard lays them out.
+        Sandbox.Xdotool("search", "--sync", "--onlyvisible", "--name", "DeskInbox Setup", "windowfocus", "--sync",
+            "mousemove", "--window", "%1", "250", "190", "click", "1", "type", folder);
+        Sandbox.Xdotool("search", "--onlyvisible", "--name", "DeskInbox Setup", "mousemove", "--window", "%1", "510", "347", "click", "1");
+
+        Assert.Equal(0, Sandbox.Exit(wizard));
+        Assert.True(File.Exists(Path.Combine(folder, "DeskInbox.exe")));
+    }
+
+    [Fact]
     public void UninstallerRemovesTheFolderTheEntryNames()
     {
         string folder = Path.Combine(_sandbox.Home, "my apps", "DeskInbox");
@@ -48,6 +67,20 @@ public sealed class InstallerTests : IDisposable
         Assert.Equal(0, _sandbox.Run(Sandbox.InstallerExe, "--uninstall", "--silent"));
 
         Assert.True(Sandbox.Removed(folder));
+    }
+
+    [Fact]
+    public void UninstallerKeepsTheUsersOwnFilesInTheChosenFolder()
+    {
+        string folder = Path.Combine(_sandbox.Home, "Documents");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "notes.txt"), "mine");
+        Assert.Equal(0, WizardInstall(folder));
+
+        Assert.Equal(0, _sandbox.Run(Path.Combine(folder, "Uninstall-DeskInbox.exe"), "--silent"));
+
+        Assert.False(File.Exists(Path.Combine(folder, "DeskInbox.exe")));
+        Assert.Equal("mine", File.ReadAllText(Path.Combine(folder, "notes.txt")));
     }
 
     [Theory]

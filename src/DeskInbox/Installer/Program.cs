@@ -275,14 +275,21 @@ internal static class Program
 
         if (Directory.Exists(installDir))
         {
-            var files = Directory.GetFiles(installDir, "*", SearchOption.AllDirectories);
+            // Only what the installation put there is deleted, the payload's top-level files and
+            // folders and the uninstaller copy, so the user's own files in a folder they chose stay.
+            string uninstallerDest = Path.Combine(installDir, "Uninstall-DeskInbox.exe");
+            using var payloadStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip");
+            var files = (payloadStream == null
+                    ? new string[0]
+                    : new ZipArchive(payloadStream).Entries.Select(e => e.FullName.Split('/', '\\')[0]))
+                .Distinct().Select(name => Path.Combine(installDir, name)).Append(uninstallerDest);
             foreach (var f in files)
             {
                 // The running uninstaller cannot delete its own executable, so it is skipped and
                 // left for the delayed cmd step.
                 if (!string.Equals(f, Environment.ProcessPath, StringComparison.OrdinalIgnoreCase))
                 {
-                    try { File.Delete(f); } catch {}
+                    try { if (Directory.Exists(f)) Directory.Delete(f, recursive: true); else File.Delete(f); } catch {}
                 }
             }
 
@@ -291,8 +298,8 @@ internal static class Program
             if (installDir.IndexOfAny(new[] { '"', '%' }) < 0)
             {
                 // The ping waits about one second so this process can exit and release its
-                // executable before rmdir removes the folder.
-                string cmd = $"/C ping 127.0.0.1 -n 2 > nul & rmdir /s /q \"{installDir}\"";
+                // executable before del removes it; rmdir then removes the folder if nothing is left.
+                string cmd = $"/C ping 127.0.0.1 -n 2 > nul & del /q \"{uninstallerDest}\" & rmdir \"{installDir}\"";
                 Process.Start(new ProcessStartInfo
                 {
                     FileName = "cmd.exe",

@@ -46,8 +46,8 @@ internal sealed class SetupWizardForm : Form
         using (Stream? sidebarStream = assembly.GetManifestResourceStream("nsis-sidebar.bmp"))
         {
             // Image.FromStream needs its stream for the image's whole lifetime, and this one is
-            // disposed once the using block ends.
-            if (sidebarStream != null) sidebar.Image = Image.FromStream(sidebarStream);
+            // disposed once the using block ends, so a copy that doesn't need it is shown.
+            if (sidebarStream != null) using (var image = Image.FromStream(sidebarStream)) sidebar.Image = new Bitmap(image);
         }
         Controls.Add(sidebar);
 
@@ -67,7 +67,7 @@ internal sealed class SetupWizardForm : Form
         };
         using (Stream? headerStream = assembly.GetManifestResourceStream("nsis-header.bmp"))
         {
-            if (headerStream != null) headerPic.Image = Image.FromStream(headerStream);
+            if (headerStream != null) using (var image = Image.FromStream(headerStream)) headerPic.Image = new Bitmap(image);
         }
         mainPanel.Controls.Add(headerPic);
 
@@ -163,8 +163,8 @@ internal sealed class SetupWizardForm : Form
     }
 
     /// <summary>
-    /// async void fits an event handler here; an exception from the installation would surface on
-    /// the UI thread as unhandled.
+    /// async void fits an event handler here; an exception from the installation is caught and shown,
+    /// so it does not surface on the UI thread as unhandled.
     /// </summary>
     private async void OnInstallClick(object? sender, EventArgs e)
     {
@@ -181,10 +181,22 @@ internal sealed class SetupWizardForm : Form
 
         // Running on a background thread keeps the marquee bar animating while files are
         // extracted.
-        await System.Threading.Tasks.Task.Run(() =>
+        try
         {
-            Program.PerformInstallation(dir, sm, dt, launch);
-        });
+            await System.Threading.Tasks.Task.Run(() =>
+            {
+                Program.PerformInstallation(dir, sm, dt, launch);
+            });
+        }
+        catch (Exception ex)
+        {
+            // The wizard stays open with Install enabled again, so the user can correct the folder.
+            _progressBar.Visible = false;
+            _installBtn.Enabled = true;
+            MessageBox.Show(this, $"DeskInbox could not be installed:\n{ex.Message}", "Install DeskInbox — Error",
+                MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
 
         // The form closes after success, which ends Application.Run and lets Main return 0.
         Close();
