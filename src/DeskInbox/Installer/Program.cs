@@ -23,6 +23,9 @@ internal static class Program
 
     private const string UninstallRegKeyPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\DeskInbox";
 
+    /// <summary>The installer's copy in the install folder, which the uninstaller removes again.</summary>
+    private const string UninstallerFileName = "Uninstall-DeskInbox.exe";
+
     public static string DefaultInstallDir =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", AppName);
 
@@ -106,7 +109,7 @@ internal static class Program
             // When the process path is null, the check below skips the copy while the registry
             // still points at the expected uninstaller path.
             string currentExePath = Environment.ProcessPath!;
-            string uninstallerDest = Path.Combine(installDir, "Uninstall-DeskInbox.exe");
+            string uninstallerDest = Path.Combine(installDir, UninstallerFileName);
 
             if (!string.IsNullOrEmpty(currentExePath) && File.Exists(currentExePath))
             {
@@ -277,7 +280,7 @@ internal static class Program
         {
             // Only what the installation put there is deleted, the payload's top-level files and
             // folders and the uninstaller copy, so the user's own files in a folder they chose stay.
-            string uninstallerDest = Path.Combine(installDir, "Uninstall-DeskInbox.exe");
+            string uninstallerDest = Path.Combine(installDir, UninstallerFileName);
             using var payloadStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("payload.zip");
             var files = (payloadStream == null
                     ? new string[0]
