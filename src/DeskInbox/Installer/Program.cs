@@ -245,7 +245,7 @@ internal static class Program
         {
             var result = MessageBox.Show(
                 $"Do you also want to delete your saved DeskInbox items and local database at:\n{UserDataDir}?\n\nSelect 'No' to keep your saved data.",
-                $"Uninstall DeskInbox — User Data",
+                "Uninstall DeskInbox — User Data",
                 MessageBoxButtons.YesNo,
                 MessageBoxIcon.Question,
                 MessageBoxDefaultButton.Button2
@@ -317,7 +317,7 @@ internal static class Program
         {
             MessageBox.Show(
                 "DeskInbox has been uninstalled.",
-                $"DeskInbox Uninstaller",
+                "DeskInbox Uninstaller",
                 MessageBoxButtons.OK,
                 MessageBoxIcon.Information
             );
