@@ -175,8 +175,8 @@ internal sealed class SetupWizardForm : Form
         // Control values are read on the UI thread before Task.Run, because controls must not be
         // accessed from the worker thread.
         string dir = _pathBox.Text.Trim();
-        bool sm = _startMenuChk.Checked;
-        bool dt = _desktopChk.Checked;
+        bool createStartMenu = _startMenuChk.Checked;
+        bool createDesktop = _desktopChk.Checked;
         bool launch = _launchChk.Checked;
 
         // Running on a background thread keeps the marquee bar animating while files are
@@ -185,7 +185,7 @@ internal sealed class SetupWizardForm : Form
         {
             await System.Threading.Tasks.Task.Run(() =>
             {
-                Program.PerformInstallation(dir, sm, dt, launch);
+                Program.PerformInstallation(dir, createStartMenu, createDesktop, launch);
             });
         }
         catch (Exception ex)
