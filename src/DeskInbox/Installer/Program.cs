@@ -108,7 +108,7 @@ internal static class Program
 
             // When the process path is null, the check below skips the copy while the registry
             // still points at the expected uninstaller path.
-            string currentExePath = Environment.ProcessPath!;
+            string? currentExePath = Environment.ProcessPath;
             string uninstallerDest = Path.Combine(installDir, UninstallerFileName);
 
             if (!string.IsNullOrEmpty(currentExePath) && File.Exists(currentExePath))
